@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using System.IO.Compression;
-using System.Xml.Serialization;
 using System.Reflection;
 using System.EnterpriseServices.Internal;
 using System.Diagnostics;
