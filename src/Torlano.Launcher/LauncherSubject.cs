@@ -191,8 +191,8 @@ namespace Torlano.Launcher
         {
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
-                Publish m = new Publish();
-                m.GacInstall(assemblyPath);
+                Publish publish = new Publish();
+                publish.GacInstall(assemblyPath);
             });
         }
     }
