@@ -104,7 +104,7 @@ namespace Torlano.Launcher
 
         internal List<string> GetListsName(string siteUrl, string webUrl)
         {
-            List<string> paths = new List<string>();
+            List<string> names = new List<string>();
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
                 webUrl = webUrl.Trim();
@@ -117,14 +117,14 @@ namespace Torlano.Launcher
                         {
                             foreach (SPList list in web.Lists)
                             {
-                                paths.Add(list.Title);
+                                names.Add(list.Title);
                             }
                         }
                     }
                     GC.Collect();
                 }
             });
-            return paths;
+            return names;
         }
 
         internal List<string> GetEventRecvs(string siteUrl, string webUrl, string listName)
